@@ -39,7 +39,7 @@ namespace RocketLauncher.Updater.Util
             if (fbasePath.Length > 0 && fabsolutePath.Length > 0 &&
                 Path.GetPathRoot(fbasePath.ToUpper()).Equals(Path.GetPathRoot(fabsolutePath.ToUpper())))
             {
-                char[] charSep = { '\\' };
+                char[] charSep = { '\\', '/' };
                 string[] srcParts, destParts;
 
                 // We need the destination path without the filename in the same found

@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using RocketLauncher.Updater.Util;
+using Xunit;
+using static RocketLauncher.Updater.Tests.UpdaterRun;
+
+namespace RocketLauncher.Updater.Tests
+{
+    public class UpdateJobTests
+    {
+        [Fact]
+        public void UpdateJobMovesEveryFileToItsPlaceInTheAppFolderAndRestartsTheApp()
+        {
+            string root = NewFolder();
+            string app = Path.Combine(root, "app");
+            string upd = Path.Combine(root, "upd");
+            string exe = Write(app, "app" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                "#!/bin/sh\ntouch \"$(dirname \"$0\")/started\"\n");
+            Shell("chmod +x '" + exe + "'");
+            Write(app, "a.txt", "old");
+            Write(upd, "a.txt", "new");
+            Write(upd, "sub/c.txt", "c");
+            Write(upd, "sub/deep/d.txt", "d");
+
+            Run("-updatesfolder", upd, "-appexepath", exe);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(app, "sub/c.txt")));
+            Assert.Equal("d", File.ReadAllText(Path.Combine(app, "sub/deep/d.txt")));
+            Assert.Empty(Directory.GetFileSystemEntries(upd));
+            string marker = Path.Combine(app, "started");
+            for (int i = 0; i < 50 && !File.Exists(marker); i++)
+                Thread.Sleep(100);
+            Assert.True(File.Exists(marker), "the app was not restarted");
+        }
+
+        [Fact]
+        public void RelativePathRules()
+        {
+            Assert.Equal("sub\\deep\\c.txt", FileUtils.getRelativePathFromFull("/r/upd\\", "/r/upd/sub/deep/c.txt", false));
+            Assert.Equal("..\\b.txt", FileUtils.getRelativePathFromFull("/r/upd/a.txt", "/r/b.txt", false));
+            Assert.Equal(".\\a.txt", FileUtils.getRelativePathFromFull("/r/upd\\", "/r/upd/a.txt", true));
+        }
+
+        [Fact]
+        public void UpdateJobReportsAMissingFolderOrExeAndMovesNothing()
+        {
+            string root = NewFolder();
+            string upd = Path.Combine(root, "upd");
+            string exe = Write(root, "app/myapp", "");
+            string file = Write(upd, "a.txt", "new");
+            string missing = Path.Combine(root, "missing");
+
+            Assert.Contains("Error updating files : Folder '" + missing + "' doesn't exist",
+                Run("-updatesfolder", missing, "-appexepath", exe));
+            Assert.Contains("Error updating files : File '" + missing + "' doesn't exist",
+                Run("-updatesfolder", upd, "-appexepath", missing));
+            Assert.True(File.Exists(file));
+            Assert.Equal(new[] { exe }, Directory.GetFiles(Path.Combine(root, "app")));
+        }
+    }
+}
