@@ -36,6 +36,54 @@ namespace RocketLauncher.Updater.Tests
             Assert.True(File.Exists(marker), "the app was not restarted");
         }
 
+        // Starts a copy of the sleep program under a name no other process has, detached from
+        // this process, as the app is when it starts the updater and exits.
+        static string StartApp(string app, int seconds)
+        {
+            string exe = Path.Combine(Directory.CreateDirectory(app).FullName, "up" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            File.Copy("/bin/sleep", exe);
+            Shell("chmod +x '" + exe + "' && '" + exe + "' " + seconds + " >/dev/null 2>&1 &");
+            return exe;
+        }
+
+        [Fact]
+        public void UpdateJobWaitsForTheRunningAppToExit()
+        {
+            string root = NewFolder();
+            string upd = Path.Combine(root, "upd");
+            Write(upd, "a.txt", "new");
+            string exe = StartApp(Path.Combine(root, "app"), 2);
+            Stopwatch watch = Stopwatch.StartNew();
+
+            string output = Run("-updatesfolder", upd, "-appexepath", exe);
+
+            Assert.DoesNotContain("didn't exit", output);
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(2), "files replaced after " + watch.Elapsed);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(root, "app/a.txt")));
+        }
+
+        [Fact]
+        public void UpdateJobGivesUpWhenTheAppOutlivesTheTimeout()
+        {
+            string root = NewFolder();
+            string upd = Path.Combine(root, "upd");
+            string file = Write(upd, "a.txt", "new");
+            string exe = StartApp(Path.Combine(root, "app"), 30);
+            string name = Path.GetFileName(exe);
+            try
+            {
+                Assert.Contains("Error. Process " + name + " didn't exit within the timeout of 15 seconds, updates could not be applied.",
+                    Run("-updatesfolder", upd, "-appexepath", exe));
+                Assert.True(File.Exists(file));
+                Assert.False(File.Exists(Path.Combine(root, "app/a.txt")));
+            }
+            finally
+            {
+                foreach (Process p in Process.GetProcessesByName(name))
+                    p.Kill();
+            }
+        }
+
         [Fact]
         public void RelativePathRules()
         {

@@ -94,7 +94,10 @@ namespace RocketLauncher.Updater.Util
             Process p = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appExePath)).FirstOrDefault();
             if (p != null)
             {
-                bool processExited = p.WaitForExit(timeoutMs);
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!p.HasExited && watch.ElapsedMilliseconds < timeoutMs)
+                    Thread.Sleep(100);
+                bool processExited = p.HasExited;
                 if (!processExited)
                     return false;
             }
