@@ -29,6 +29,11 @@ namespace RocketLauncher.Updater.Tests
                 "sub\\inner.bin|f47d57733fe93031fb9af48a0a25d386|13",
                 "top.txt|b28354b543375bfa94dabaeda722927f|3",
                 "|@EOF@3|" }, lines);
+
+            // The same folder given as a relative path.
+            File.Delete(Path.Combine(dir, "repo.index"));
+            RunIn(Path.GetDirectoryName(dir), "-index", "./" + Path.GetFileName(dir), "-tags", "a,b");
+            Assert.Equal(lines, File.ReadAllLines(Path.Combine(dir, "repo.index")).Select(aes.Decrypt));
         }
 
         [Fact]

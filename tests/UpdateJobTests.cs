@@ -34,6 +34,11 @@ namespace RocketLauncher.Updater.Tests
             for (int i = 0; i < 50 && !File.Exists(marker); i++)
                 Thread.Sleep(100);
             Assert.True(File.Exists(marker), "the app was not restarted");
+
+            // The updates folder given as a relative path.
+            Write(upd, "sub/e.txt", "e");
+            RunIn(root, "-updatesfolder", "upd", "-appexepath", exe);
+            Assert.Equal("e", File.ReadAllText(Path.Combine(app, "sub/e.txt")));
         }
 
         // Starts a copy of the sleep program under a name no other process has, detached from
@@ -43,6 +48,9 @@ namespace RocketLauncher.Updater.Tests
             string exe = Path.Combine(Directory.CreateDirectory(app).FullName, "up" + Guid.NewGuid().ToString("N").Substring(0, 8));
             File.Copy("/bin/sleep", exe);
             Shell("chmod +x '" + exe + "' && '" + exe + "' " + seconds + " >/dev/null 2>&1 &");
+            // sh may return before the copy runs under its name.
+            for (int i = 0; i < 50 && Process.GetProcessesByName(Path.GetFileName(exe)).Length == 0; i++)
+                Thread.Sleep(100);
             return exe;
         }
 

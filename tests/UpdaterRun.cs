@@ -34,6 +34,21 @@ namespace RocketLauncher.Updater.Tests
             return output.ToString();
         }
 
+        // Runs the program as Run does, from the folder given as the current one.
+        public static string RunIn(string folder, params string[] args)
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                return Run(args);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+
         public static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "updater-" + Guid.NewGuid().ToString("N"))).FullName;

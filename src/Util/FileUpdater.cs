@@ -42,7 +42,7 @@ namespace RocketLauncher.Updater.Util
                         Console.Out.WriteLine("Replacing files...");
                         List<string> fileList = listFiles(new DirectoryInfo(updatesFolder));
 
-                        string basePath = updatesFolder;
+                        string basePath = updatesDir;
                         if (!basePath.EndsWith("\\"))
                             basePath += "\\";
 

@@ -21,7 +21,7 @@ namespace RocketLauncher.Updater.Util
 
             this.folderPath = folderPath;
             this.tags = tags;
-            this.baseUri = new Uri(folderPath);
+            this.baseUri = new Uri(Path.GetFullPath(folderPath));
         }
 
         public void generateIndex()
