@@ -97,8 +97,7 @@ namespace RocketLauncher.Updater.Util
                 Stopwatch watch = Stopwatch.StartNew();
                 while (!p.HasExited && watch.ElapsedMilliseconds < timeoutMs)
                     Thread.Sleep(100);
-                bool processExited = p.HasExited;
-                if (!processExited)
+                if (!p.HasExited)
                     return false;
             }
 
