@@ -113,13 +113,13 @@ namespace RocketLauncher.Updater.Util
                 throw new Exception("Error encrypting tag header");
 
             // Add the EOF mark
-            string data2 = "|@EOF@" + index.Count + "|";
-            string encData2 = encrypter.Encrypt(data2);
-            index.Add(encData2);
+            string eofMark = "|@EOF@" + index.Count + "|";
+            string encEofMark = encrypter.Encrypt(eofMark);
+            index.Add(encEofMark);
 
             // Verify no trouble with the EOF data
-            string decData2 = encrypter.Decrypt(encData2);
-            if (!decData2.Equals(data2))
+            string decEofMark = encrypter.Decrypt(encEofMark);
+            if (!decEofMark.Equals(eofMark))
                 throw new Exception("Error encrypting EOF");
 
             System.IO.File.WriteAllLines(folderPath + "\\" + INDEX_FILENAME, index);
