@@ -114,13 +114,13 @@ namespace RocketLauncher.Updater.Util
                 retPath = retPath.Substring(0, retPath.Length - 1);
 
             // The absolute path without a trailing \ for the comparison below.
-            String absLower = absolutePath;
+            String absNoSlash = absolutePath;
             if (absolutePath != null && absolutePath.EndsWith("\\"))
-                absLower = absolutePath.Substring(0, absolutePath.Length - 1);
+                absNoSlash = absolutePath.Substring(0, absolutePath.Length - 1);
 
             // Prefix with .\ only if the result differs from the absolute path.
             if (forcedotatbeginning && !retPath.StartsWith(".") && !retPath.StartsWith("\\\\")
-                && retPath.ToUpper().CompareTo(absLower.ToUpper()) != 0)
+                && retPath.ToUpper().CompareTo(absNoSlash.ToUpper()) != 0)
                 retPath = ".\\" + retPath;
 
             // Return what we have
