@@ -62,12 +62,12 @@ namespace RocketLauncher.Updater
         static void Main(string[] args)
         {
             // Process the non-regular switches
-            Dictionary<string, string> ndictionary = new Dictionary<string, string>();
+            Dictionary<string, string> switches = new Dictionary<string, string>();
 
             int k = 0;
             while (k < args.Length)
             {
-                ndictionary.Add(args[k], (args.Length > k + 1) ? args[k + 1] : "");
+                switches.Add(args[k], (args.Length > k + 1) ? args[k + 1] : "");
                 k += 2;
             }
 
@@ -77,23 +77,23 @@ namespace RocketLauncher.Updater
             string updatesFolder = null;
             string appExePath = null;
 
-            if (ndictionary.Keys.Count > 0)
+            if (switches.Keys.Count > 0)
             {
-                foreach (string s in ndictionary.Keys)
+                foreach (string s in switches.Keys)
                 {
                     if (s.Equals("-index", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (Directory.Exists(ndictionary[s].Trim()))
-                            indexingPath = ndictionary[s].Trim().Length == 0 ? null : ndictionary[s].Trim();
+                        if (Directory.Exists(switches[s].Trim()))
+                            indexingPath = switches[s].Trim().Length == 0 ? null : switches[s].Trim();
                         else
-                            throw new Exception("Specified Folder '" + ndictionary[s] + "' doesn't exist");
+                            throw new Exception("Specified Folder '" + switches[s] + "' doesn't exist");
                     }
                     else if (s.Equals("-tags", StringComparison.InvariantCultureIgnoreCase))
-                        tags = ((ndictionary[s].Trim().Length == 0) ? "" : ndictionary[s].Trim());
+                        tags = ((switches[s].Trim().Length == 0) ? "" : switches[s].Trim());
                     else if (s.Equals("-updatesfolder", StringComparison.InvariantCultureIgnoreCase))
-                        updatesFolder = ((ndictionary[s].Trim().Length == 0) ? "" : ndictionary[s].Trim());
+                        updatesFolder = ((switches[s].Trim().Length == 0) ? "" : switches[s].Trim());
                     else if (s.Equals("-appexepath", StringComparison.InvariantCultureIgnoreCase))
-                        appExePath = ((ndictionary[s].Trim().Length == 0) ? "" : ndictionary[s].Trim());
+                        appExePath = ((switches[s].Trim().Length == 0) ? "" : switches[s].Trim());
                     else
                         throw new Exception("Invalid Command Line Switch : " + s);
                 }
